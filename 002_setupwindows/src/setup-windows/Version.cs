@@ -1,0 +1,4 @@
+internal static class LibraryVersion
+{
+    public const string Number = "2.1.34";
+}

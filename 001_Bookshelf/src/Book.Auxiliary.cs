@@ -144,7 +144,11 @@ public class Shelf {
 public class BookAuthor { public string FilePath; public string Name; }
 public class CustomCover { public string FilePath; public Guid Id; }
 public class BookTitle { public string FilePath; public string Name; }
-public class StoredPdf { public string Source; public string Copy; }
+public class StoredPdf {
+    public string Source; public string Copy;
+    public StoredPdf() { }
+    public StoredPdf(string source, string copy) { Source = source; Copy = copy; }
+}
 public class BookDetails {
     public string Path;
     public string Genre = "";
@@ -177,6 +181,38 @@ public class BookCatalog {
     public List<BookTitle> Titles = new List<BookTitle>();
     public List<CustomCover> CustomCovers = new List<CustomCover>();
     public List<StoredPdf> StoredBooks = new List<StoredPdf>();
+    public int Import(Shelf target, IEnumerable<string> requested, Dictionary<string, string> resolved) {
+        int added = 0;
+        foreach (string file in requested) {
+            string copy;
+            if (!resolved.TryGetValue(file, out copy)) continue;
+            bool listed = LibraryBooks.Concat(Shelves.SelectMany(shelf => shelf.Books)).Any(book => Catalog.SamePath(book, file));
+            if (!listed && StoredBooks.Any(book => Catalog.SamePath(book.Source, file))) continue;
+            if (!Catalog.SamePath(file, copy)) StoredBooks.Add(new StoredPdf(file, copy));
+            if (listed) { UpdatePath(file, copy); continue; }
+            if (target == null) LibraryBooks.Add(copy);
+            else if (Catalog.Add(target, new[] { copy }) == 0) continue;
+            SaveDetails(new BookDetails { Path = copy, Added = DateTime.Today });
+            added++;
+        }
+        return added;
+    }
+    public void RemoveBooks(IEnumerable<string> files) {
+        HashSet<string> removed = new HashSet<string>(files, StringComparer.OrdinalIgnoreCase);
+        LibraryBooks.RemoveAll(removed.Contains);
+        ManualBookOrder.RemoveAll(removed.Contains);
+        HomeBooks.RemoveAll(book => removed.Contains(book.FilePath));
+        foreach (Shelf shelf in Shelves) shelf.Books.RemoveAll(removed.Contains);
+        BookInformation.RemoveAll(item => removed.Contains(item.Path));
+        Authors.RemoveAll(item => removed.Contains(item.FilePath));
+        Titles.RemoveAll(item => removed.Contains(item.FilePath));
+        CustomCovers.RemoveAll(item => removed.Contains(item.FilePath));
+        StoredBooks.RemoveAll(item => removed.Contains(item.Copy));
+    }
+    public string FindByTitle(string title) {
+        return LibraryBooks.Concat(Shelves.SelectMany(shelf => shelf.Books))
+            .FirstOrDefault(file => string.Equals(TitleOf(file), title, StringComparison.OrdinalIgnoreCase));
+    }
     public string TitleOf(string file) {
         BookTitle stored = Titles.Find(title => Catalog.SamePath(title.FilePath, file));
         return stored != null ? stored.Name : Path.GetFileNameWithoutExtension(file);
@@ -344,6 +380,15 @@ static class Catalog {
             Format.Serialize(stream, catalog);
         if (File.Exists(path)) File.Replace(temporary, path, null);
         else File.Move(temporary, path);
+    }
+    public static bool ApplyFilenameAuthorHint(BookCatalog catalog, string file) {
+        if (catalog.AuthorOf(file).Length > 0) return false;
+        string author = PdfAuthor.Read(file);
+        string[] parts = Path.GetFileNameWithoutExtension(file).Split(new[] { " - " }, 2, StringSplitOptions.None);
+        if (author.Length == 0 && parts.Length == 2 && parts[1].Trim().Length > 0) author = parts[0].Trim();
+        if (author.Length == 0) return false;
+        catalog.SetAuthor(file, author);
+        return true;
     }
     public static int Add(Shelf shelf, IEnumerable<string> paths) {
         return AddBooks(shelf.Books, paths);

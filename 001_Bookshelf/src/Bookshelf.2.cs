@@ -268,6 +268,14 @@ internal partial class Bookshelf : Form, IMessageFilter
     {
         Commit(() => shelf.Books.RemoveAll(files.Contains), list.SelectedIndex);
     }
+    private void RemoveBooksFromShelf(Shelf shelf, string[] files, string reason = null)
+    {
+        RemoveBooksFromShelf(shelf, new HashSet<string>(files, StringComparer.OrdinalIgnoreCase));
+    }
+    private void AddBooksToShelf(Shelf shelf, string[] files)
+    {
+        Commit(() => Catalog.Add(shelf, files), list.SelectedIndex);
+    }
     private void ConnectBookDrop(Control surface)
     {
         surface.AllowDrop = true;

@@ -209,6 +209,17 @@ internal partial class Bookshelf : Form, IMessageFilter
         if (added.Length == 0) return;
         if (Commit(() => catalog.HomeBooks.AddRange(added), list.SelectedIndex)) status.Text = T("Добавлено на главную: ", "Added to Home: ") + added.Length;
     }
+    private void TogglePinnedBook(string file, Shelf shelf)
+    {
+        HomeBook pinned = HomeBookFor(file);
+        if (pinned == null) PinBooksOnHome(new[] { file });
+        else Commit(() => catalog.HomeBooks.Remove(pinned), list.SelectedIndex);
+    }
+    private int NextHomeSlot()
+    {
+        return shelves.Where(shelf => shelf.ShowOnHome).Select(shelf => shelf.HomeSlot + (shelf.CompactOnHome ? 1 : 2))
+            .Concat(catalog.HomeBooks.Select(book => book.Slot + 1)).DefaultIfEmpty(0).Max();
+    }
     private void PickHomeItems(bool pickShelves)
     {
         using var adder = new Form {

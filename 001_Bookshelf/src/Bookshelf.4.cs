@@ -8,7 +8,87 @@ partial class Bookshelf : System.Windows.Forms.Form, System.Windows.Forms.IMessa
 	static readonly System.Drawing.Color Paper = System.Drawing.Color.FromArgb (250, 243, 237);
 	static readonly System.Drawing.Color CardPaper = System.Drawing.Color.FromArgb (252, 246, 240);
 	static readonly System.Drawing.Color SidebarColor = System.Drawing.Color.FromArgb (244, 232, 222);
+	static readonly System.Drawing.Color Input = System.Drawing.Color.FromArgb (255, 253, 250);
 	static readonly int[] CardScales = {75, 90, 100, 115, 130, 150};
+
+	readonly ShelfList list = new ShelfList ();
+	readonly System.Windows.Forms.Panel books = new System.Windows.Forms.Panel ();
+	readonly System.Windows.Forms.Panel homeShelves = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Fill, AutoScroll = true };
+	readonly System.Windows.Forms.Panel rowHeader = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Fill, BackColor = Paper };
+	readonly System.Windows.Forms.Label heading = new System.Windows.Forms.Label (), shelfDetail = new System.Windows.Forms.Label (), status = new System.Windows.Forms.Label ();
+	readonly System.Windows.Forms.TextBox search = new System.Windows.Forms.TextBox ();
+	readonly System.Windows.Forms.Timer searchDelay = new System.Windows.Forms.Timer { Interval = 250 }, coverDelay = new System.Windows.Forms.Timer { Interval = 120 },
+		dragTracking = new System.Windows.Forms.Timer { Interval = 15 }, cardMotion = new System.Windows.Forms.Timer { Interval = 15 },
+		dropFlash = new System.Windows.Forms.Timer { Interval = 30 }, updateTimer = new System.Windows.Forms.Timer ();
+	readonly System.Windows.Forms.ToolTip hints = new System.Windows.Forms.ToolTip ();
+	readonly System.Windows.Forms.ContextMenuStrip bookMenu = new System.Windows.Forms.ContextMenuStrip ();
+	readonly System.Windows.Forms.Button[] navigation = new System.Windows.Forms.Button[5], viewButtons = new System.Windows.Forms.Button[2];
+	readonly HashSet<string> selectedBooks = new HashSet<string> (StringComparer.OrdinalIgnoreCase), droppedFiles = new HashSet<string> (StringComparer.OrdinalIgnoreCase),
+		requestedCovers = new HashSet<string> (StringComparer.OrdinalIgnoreCase);
+	readonly HashSet<HomeEntry> selectedHomeEntries = new HashSet<HomeEntry> ();
+	readonly Dictionary<BookCardPanel, System.Drawing.Point> motionStarts = new Dictionary<BookCardPanel, System.Drawing.Point> ();
+	readonly Dictionary<BookCardPanel, int> motionSlots = new Dictionary<BookCardPanel, int> ();
+	readonly System.Diagnostics.Stopwatch motionClock = new System.Diagnostics.Stopwatch (), dropAnimation = new System.Diagnostics.Stopwatch ();
+	readonly List<int> sectionHistory = new List<int> ();
+	readonly int[] sectionSort = new int[4];
+	readonly ShelfTitleChanges pendingShelfTitles = new ShelfTitleChanges ();
+	readonly HashSet<ShelfPathChange> pendingShelfPaths = new HashSet<ShelfPathChange> ();
+	List<HomeEntry> homeEntries = new List<HomeEntry> ();
+	List<string> lastAdded = new List<string> ();
+	BookCatalog catalog;
+	string path, bookDirectory, customCoverDirectory, authorFilter = "", genreFilter = "";
+	string[] sortOptions, draggedBooks;
+	CoverRenderer covers;
+	AppPalette palette;
+	Viewer pdfViewer;
+	System.Windows.Forms.Control focusBeforePdf;
+	ShelfList dropShelfList;
+	ReferenceButton filterButton;
+	SortButton sortButton;
+	LibraryCheckBox selectAll;
+	BookDragPreview dragPreview;
+	BookSelectionFrame selectionFrame, homeSelectionFrame;
+	BookCardPanel[] dragCards;
+	Shelf draggedShelf, dropShelf;
+	HomeEntry movingTile;
+	HashSet<string> selectionBase;
+	HashSet<HomeEntry> homeSelectionBase;
+	System.Windows.Forms.TableLayoutPanel mainLayout, libraryPage, navPanel;
+	System.Windows.Forms.Panel libraryContent, sidebar, settingsPage, toolbar, searchHost, headingHost, footerHost, importPanel, dropShelfPicker;
+	System.Windows.Forms.Label searchCue, countBadge, bookCountStatus, shelfCountStatus, favoriteStatus, importCount, importFile, dropShelfCaption;
+	System.Windows.Forms.ProgressBar importBar;
+	System.Windows.Forms.Button add, rename, remove, pinShelf, addToOpenShelf, confirmShelfBooks, homeAddBook, homeAddShelf, homeSelectAll, homeRemoveSelected,
+		createShelf, storeShelfBooks, backToShelfTiles;
+	System.Drawing.Font bookCardFont, sidebarNavFont;
+	System.Drawing.Image shelfTexture;
+	System.Drawing.Bitmap shelfRowBitmap;
+	System.Drawing.Size bookCell;
+	System.Drawing.Point selectionStart, homeSelectionStart, homeGrab, homeScroll, shelvesScroll;
+	float cardScale;
+	int themeIndex, viewSection, sortIndex, shelfSort, bookColumns = 1, homeColumns, dropBoundary = -1, lastDragScroll, coverGeneration, homeCoverGeneration,
+		shelfOrigin = -1, shelfPickerIndex = -1, shelfPickerOrigin = -1, homeTarget = -1;
+	bool storingBooks, showRows, refreshingShelves, updatingSelection, deleteDialogOpen, creatingShelf, arrangingCards, arrangingChrome,
+		layingOutHome, homeSlotsNeedLayout, shelfChangesPaused, updateCheckedAtStartup;
+	System.DateTime lastShelfWrite;
+
+	List<Shelf> shelves { get { return catalog.Shelves; } }
+	Shelf Current { get { return list.SelectedItem as Shelf; } }
+	bool PickingShelfBooks { get { return shelfPickerIndex >= 0; } }
+
+	sealed class ShelfTitleChange {
+		internal string OldTitle, NewTitle;
+		internal bool WriteBack;
+	}
+
+	sealed class ShelfPathChange {
+		internal string OldPath;
+	}
+
+	sealed class ShelfTitleChanges : Dictionary<string, ShelfTitleChange> {
+		internal void RemoveWhere (Func<KeyValuePair<string, ShelfTitleChange>, bool> match) {
+			foreach (var item in this.Where (match).ToArray ()) Remove (item.Key);
+		}
+	}
 
 	void LayoutBookCards () {
 		if (arrangingCards || books.IsDisposed) return;
@@ -74,6 +154,34 @@ partial class Bookshelf : System.Windows.Forms.Form, System.Windows.Forms.IMessa
 		var update = ActionButton (T ("Проверить обновления", "Check for updates"), false, () => CheckOnlineUpdates (true));
 		update.SetBounds (157, 170, 224, 34);
 		fields.Controls.Add (update);
+	}
+	System.Diagnostics.ProcessStartInfo pendingUpdate;
+	bool checkingUpdates;
+	async void CheckOnlineUpdates (bool manual) {
+		if (checkingUpdates) return;
+		checkingUpdates = true;
+		try {
+			LibraryUpdateFeed feed;
+			using (var channel = System.Reflection.Assembly.GetExecutingAssembly ().GetManifestResourceStream ("update-channel.xml"))
+				feed = LibraryUpdateFeed.ReadConfiguration (channel);
+			var release = await System.Threading.Tasks.Task.Run (() => feed.Check (Version.Parse (LibraryVersion.Number)));
+			if (release == null) {
+				if (manual) System.Windows.Forms.MessageBox.Show (this, T ("Установлена последняя версия «Библиотеки».", "The library is up to date."), Text);
+				return;
+			}
+			string question = T ("Доступна новая версия «Библиотеки»: ", "A new version of the library is available: ") + release.Version
+				+ (release.Notes.Length > 0 ? "\n\n" + release.Notes : "")
+				+ T ("\n\nУстановить её? «Библиотека» закроется на время установки.", "\n\nInstall it? The library will close while it installs.");
+			if (System.Windows.Forms.MessageBox.Show (this, question, Text, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
+			manual = true;
+			string installer = await System.Threading.Tasks.Task.Run (() => feed.Download (release));
+			pendingUpdate = new System.Diagnostics.ProcessStartInfo (installer, "--after-library-exit " + System.Diagnostics.Process.GetCurrentProcess ().Id);
+			Close ();
+		}
+		catch (Exception error) {
+			if (manual) System.Windows.Forms.MessageBox.Show (this, T ("Не удалось проверить или загрузить обновление.\n", "Could not check for or download the update.\n") + error.Message, Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+		}
+		finally { checkingUpdates = false; }
 	}
 
 	void CancelCloseWhileStoring (object sender, System.Windows.Forms.FormClosingEventArgs args) { if (storingBooks) args.Cancel = true; }

@@ -300,6 +300,15 @@ partial class Bookshelf : Form, IMessageFilter {
         preview();
     }
 
+    void SaveShelfFields(Shelf shelf, string name, string description, int color, int tag, string tagText, bool showOnHome, int slot,
+        List<string> books, bool compactOnHome, bool compactInShelves) {
+        if (shelf == null) { shelf = new Shelf(); catalog.Shelves.Add(shelf); }
+        shelf.Name = name.Trim(); shelf.Description = description.Trim(); shelf.ColorIndex = Math.Max(0, color);
+        shelf.TagIndex = Math.Max(0, tag); shelf.CustomTag = tag >= 0 ? "" : tagText.Trim();
+        if (!showOnHome) shelf.HomeSlot = -1; else if (shelf.HomeSlot < 0) shelf.HomeSlot = slot;
+        shelf.ShowOnHome = showOnHome; shelf.Books = books;
+        shelf.CompactOnHome = compactOnHome; shelf.CompactInShelves = compactInShelves;
+    }
 
     void DeleteShelf() {
         var shelf = Current;

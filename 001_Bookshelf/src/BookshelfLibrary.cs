@@ -280,6 +280,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         homeRemoveSelected.SetBounds(homeSelectAll.Right + spacing, 6, 158, 34);
         if (pickingBooks) addToOpenShelf.Bounds = new Rectangle(countBadge.Right + spacing * 3, 6, actionWidth, 34);
         if (importingBooks) confirmShelfBooks.Bounds = new Rectangle(countBadge.Right + spacing + 4, 6, actionWidth, 34);
+        shelfDetail.Bounds = new Rectangle(431, 45, Math.Max(0, headingHost.Width - 431), 30);
         Region oldRegion = countBadge.Region;
         using (GraphicsPath badgePath = ReferenceDrawing.Round(countBadge.ClientRectangle, 15)) countBadge.Region = new Region(badgePath);
         if (oldRegion != null) oldRegion.Dispose();

@@ -26,7 +26,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         var wasOpen = shelf != null && viewSection == 2 && !ShelfOverview && ReferenceEquals(Current, shelf);
         var selection = shelf == null ? list.SelectedIndex : Math.Min(list.SelectedIndex, shelves.Count - 2);
-        if (!Commit(() => catalog.RemoveBooks(files), selection)) return;
+        if (!Commit(() => { catalog.RemoveBooks(files); if (shelf != null) catalog.Shelves.Remove(shelf); }, selection)) return;
         if (wasOpen) GoBack();
         if (!deleteFromDisk) return;
         var failed = new List<string>();
@@ -112,7 +112,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         var target = shelves[shelfPickerIndex];
         var files = OrderedFiles(null).Where(selectedBooks.Contains).ToArray();
         var added = 0;
-        if (Commit(() => added = catalog.Add(target, files), shelfPickerIndex)) {
+        if (Commit(() => added = Catalog.Add(target, files), shelfPickerIndex)) {
             ReturnToPickerShelf();
             status.Text = added > 0
                 ? T("Добавлено на полку: ", "Added to shelf: ") + added
@@ -147,6 +147,16 @@ internal partial class Bookshelf : Form, IMessageFilter {
         return Catalog.SamePath(parent, bookDirectory)
             || Catalog.SamePath(parent, LibraryLocations.DefaultBookDirectory(Path.GetDirectoryName(path)))
             || catalog.StoredBooks.Any(book => Catalog.SamePath(book.Copy, file));
+    }
+
+    private static bool IsLikelyPdf(string file) {
+        try {
+            using (var input = File.OpenRead(file)) {
+                var start = new byte[1024];
+                return System.Text.Encoding.ASCII.GetString(start, 0, input.Read(start, 0, start.Length)).Contains("%PDF-");
+            }
+        } catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     private async Task StoreBooks(IEnumerable<string> files, Shelf target, bool copyFiles = true, bool importWithoutShelf = false) {
@@ -201,6 +211,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         if (!changed) {
             foreach (var copy in created) RemoveFailedCopy(copy.Copy);
         } else {
+            if (target != null || importWithoutShelf) lastAdded = resolved.Values.ToList();
             status.Text = target == null && !importWithoutShelf
                 ? (copyFiles ? T("Сохранено PDF: ", "PDFs stored: ") + resolved.Count : detectedAuthors.Count == 0 ? T("Новых имён авторов в метаданных нет.", "No new author names found in metadata.") : T("Автор указан для книг: ", "Books with authors added: ") + detectedAuthors.Count)
                 : (added > 0 ? T("Добавлено PDF: ", "PDFs added: ") + added : T("Все выбранные PDF уже добавлены.", "All selected PDFs are already added."));
@@ -227,6 +238,9 @@ internal partial class Bookshelf : Form, IMessageFilter {
             return copy;
         } catch { RemoveFailedCopy(copy); throw; }
     }
+
+    [DllImport("kernel32.dll", EntryPoint = "CopyFileW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool CopyFileLongPath(string source, string destination, bool failIfExists);
 
     private static string WindowsExtendedPath(string file) {
         if (file.StartsWith(@"\\?\", StringComparison.Ordinal)) return file;

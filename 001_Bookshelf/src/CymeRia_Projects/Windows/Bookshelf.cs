@@ -61,6 +61,10 @@ internal partial class Bookshelf : Form, IMessageFilter {
     return 0;
   }
 
+  [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetProcessDPIAware();
+  [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ReleaseCapture();
+  [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
+
   private static Font UiFont(float points, FontStyle style = FontStyle.Regular) {
     return new Font("Segoe UI", points * 96f / 72f, style, GraphicsUnit.Pixel);
   }
@@ -146,6 +150,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
     sortButton=new SortButton{Font=UiFont(9.5f),ForeColor=Ink,BackColor=Paper};sortButton.Click+=delegate{ShowSortMenu(sortButton);};
     rowHeader.Margin=Padding.Empty;mainLayout.Controls.Add(rowHeader,0,2);
     shelfDetail.AutoEllipsis=true;shelfDetail.TextAlign=ContentAlignment.MiddleLeft;
+    headingHost.Controls.Add(shelfDetail);
 
     Panel bookCanvas=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty,BackColor=Paper};
     bookCanvas.Controls.Add(books);bookCanvas.Controls.Add(homeShelves);

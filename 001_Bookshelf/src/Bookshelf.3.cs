@@ -217,8 +217,8 @@ internal partial class Bookshelf : Form, IMessageFilter
     }
     private int NextHomeSlot()
     {
-        return shelves.Where(shelf => shelf.ShowOnHome).Select(shelf => shelf.HomeSlot + (shelf.CompactOnHome ? 1 : 2))
-            .Concat(catalog.HomeBooks.Select(book => book.Slot + 1)).DefaultIfEmpty(0).Max();
+        return shelves.Where(shelf => shelf.ShowOnHome && shelf.HomeSlot >= 0).Select(shelf => shelf.HomeSlot + (shelf.CompactOnHome ? 1 : 2))
+            .Concat(catalog.HomeBooks.Where(book => book.Slot >= 0).Select(book => book.Slot + 1)).DefaultIfEmpty(0).Max();
     }
     private void PickHomeItems(bool pickShelves)
     {

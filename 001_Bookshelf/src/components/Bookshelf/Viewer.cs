@@ -62,6 +62,7 @@ sealed class Viewer : UserControl
         zoom.Validated += delegate { if(zoom.Text!=displayedZoom)ApplyZoomText(); };
         IconButton(zoomTools, "minimize", T("Уменьшить", "Zoom out"), delegate { SetZoom(ratio*100-10); }, true);
         zoomSlider.Minimum = 10; zoomSlider.Maximum = 300; zoomSlider.TickStyle = TickStyle.None;
+        zoomSlider.Value = 100;
         zoomSlider.Width = 72; zoomSlider.Height = 23; zoomSlider.Margin = new Padding(1, 2, 1, 0);
         zoomSlider.AutoSize = false; zoomSlider.AccessibleName = T("Ползунок масштаба", "Zoom slider");
         zoomSlider.Scroll += delegate { SetZoom(zoomSlider.Value); };

@@ -42,7 +42,7 @@ static class Setup
             try
             {
                 using (var before = System.Diagnostics.Process.GetProcessById(parent))
-                    if (!before.WaitForExit(15000))
+                    if (!System.Threading.SpinWait.SpinUntil(() => before.HasExited, 15000))
                         return ReportError(new IOException("Закройте «Библиотеку» и повторите обновление."));
             }
             catch (ArgumentException) { }

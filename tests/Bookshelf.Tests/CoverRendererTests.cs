@@ -7,10 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
-[CollectionDefinition("Working directory", DisableParallelization = true)]
-public class WorkingDirectoryCollection { }
-
-[Collection("Working directory")]
 public class CoverRendererTests : IDisposable {
   readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + " Обложки");
   readonly string current = Environment.CurrentDirectory;

@@ -53,12 +53,12 @@ sealed class PdfReader : IDisposable {
 
   internal PdfPageImage Page(int index, int quality) {
     double width, height;
-    PageSize(index, out width, out height);
+    IntPtr page = poppler_document_get_page(document, index);
+    poppler_page_get_size(page, out width, out height);
     double scale = quality / Math.Max(width, height);
     int pixelsWide = Math.Max(1, (int)Math.Round(width * scale)), pixelsHigh = Math.Max(1, (int)Math.Round(height * scale));
     IntPtr surface = cairo_image_surface_create(0, pixelsWide, pixelsHigh);
     IntPtr cairo = cairo_create(surface);
-    IntPtr page = poppler_document_get_page(document, index);
     try {
       cairo_set_source_rgb(cairo, 1, 1, 1);
       cairo_paint(cairo);

@@ -299,7 +299,7 @@ internal partial class Bookshelf : Form, IMessageFilter
     {
         var paths = args.Data.GetData(DataFormats.FileDrop) as string[];
         if (paths != null && !storingBooks)
-            BeginInvoke(new Action(() => ImportBooks(paths)));
+            BeginInvoke(new Action(() => AddDroppedBooks(paths)));
     }
     private bool SaveBookOrder(Shelf shelf, string[] preview)
     {

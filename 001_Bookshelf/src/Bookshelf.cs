@@ -40,6 +40,8 @@ partial class Bookshelf : Form, IMessageFilter {
                 catalog.English = english;
                 catalog.CardScale = CardScales[zoom.SelectedIndex];
             }, original)) return;
+            cardScale = catalog.CardScale / 100f;
+            bookCardFont.Dispose(); bookCardFont = UiFont(9.5f * cardScale);
             CloseSettingsPage();
             ApplyLanguage();
             RenderBooks();
@@ -246,6 +248,7 @@ partial class Bookshelf : Form, IMessageFilter {
         tags.Width = 326; tags.DropDownStyle = ComboBoxStyle.DropDown; tags.MaxLength = 36;
         if (shelf != null) {
             string customTag = ShelfStyle.TagFor(shelf, catalog.English);
+            if (!string.IsNullOrEmpty(shelf.CustomTag)) tags.SelectedIndex = -1;
             if (customTag.Length > 0) tags.Text = customTag;
         }
         var tagHint = new Label { Text = T("Выберите готовую метку или напишите свою.", "Choose a tag or type your own."), Left = 153, Top = 233, Width = 326, Height = 24 };

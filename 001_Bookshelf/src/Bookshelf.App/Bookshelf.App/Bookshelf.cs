@@ -47,7 +47,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             Multiselect = true,
             Title = T("Добавить книги", "Add books")
         })
-            if (dialog.ShowDialog(this) == DialogResult.OK) ImportBooks(dialog.FileNames);
+            if (dialog.ShowDialog(this) == DialogResult.OK) AddDroppedBooks(dialog.FileNames);
     }
 
     private void ChooseShelfBookSource() {

@@ -92,6 +92,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
       using(Font font=UiFont(12f)) TextRenderer.DrawText(e.Graphics,Text,font,new Point(49,8),Color.FromArgb(250,244,233)); };
     title.MouseDown += delegate(object sender, MouseEventArgs e){ if(e.Button==MouseButtons.Left && Environment.OSVersion.Platform==PlatformID.Win32NT){ ReleaseCapture(); SendMessage(Handle,0xA1,new IntPtr(2),IntPtr.Zero); } };
     title.DoubleClick += delegate { ToggleMaximize(); };
+    TextChanged += delegate { title.Invalidate(); };
     ReferenceButton close=new ReferenceButton{Symbol="close",Text="",BorderVisible=false,BackColor=title.BackColor,ForeColor=Color.White,AccessibleName=T("Закрыть","Close")};
     ReferenceButton maximize=new ReferenceButton{Symbol="maximize",Text="",BorderVisible=false,BackColor=title.BackColor,ForeColor=Color.White,AccessibleName=T("Развернуть","Maximize")};
     ReferenceButton minimize=new ReferenceButton{Symbol="minimize",Text="",BorderVisible=false,BackColor=title.BackColor,ForeColor=Color.White,AccessibleName=T("Свернуть","Minimize")};
@@ -139,7 +140,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
     homeSelectAll=ActionButton(T("Выделить всё","Select all"),false,SelectAllHomeEntries);
     homeRemoveSelected=ActionButton(T("Убрать с главной…","Remove from Home…"),false,RemoveSelectedFromHome);
     createShelf=ActionButton(T("+ Создать полку","+ New shelf"),true,CreateShelf);
-    storeShelfBooks=ActionButton(T("Сохранить все PDF внутри","Store PDFs locally"),false,StoreExistingBooks);
+    storeShelfBooks=ActionButton(T("Сохранить все PDF внутри","Store PDFs locally"),false,delegate{StoreAllBooks(storeShelfBooks,EventArgs.Empty);});
     backToShelfTiles=ActionButton(T("‹  Назад","‹  Back"),false,delegate{GoBack();});
     toolbar.Controls.AddRange(new Control[]{homeAddBook,homeAddShelf,createShelf,storeShelfBooks,backToShelfTiles});
     filterButton=new ReferenceButton{Text="",Symbol="filter",BackColor=CardPaper,ForeColor=Ink,AccessibleName=T("Сортировка и фильтры","Sort and filters")};filterButton.IconSize=19;filterButton.Click+=delegate{OpenBookFilters();};toolbar.Controls.Add(filterButton);

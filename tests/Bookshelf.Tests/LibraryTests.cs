@@ -14,20 +14,20 @@ using Xunit;
 
 // Each job runs in a real library window on its own message loop, under the display the test run provides.
 public class LibraryTests {
-  static object Call(Bookshelf form, string name, params object[] args) {
+  internal static object Call(Bookshelf form, string name, params object[] args) {
     MethodInfo method = typeof(Bookshelf).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic)
       .First(item => item.Name == name && item.GetParameters().Length == args.Length &&
         item.GetParameters().Select((parameter, index) => args[index] == null || parameter.ParameterType.IsInstanceOfType(args[index])).All(fits => fits));
     return method.Invoke(method.IsStatic ? null : form, args);
   }
-  static T Get<T>(Bookshelf form, string name) {
+  internal static T Get<T>(Bookshelf form, string name) {
     return (T)typeof(Bookshelf).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
   }
-  static void Set(Bookshelf form, string name, object value) {
+  internal static void Set(Bookshelf form, string name, object value) {
     typeof(Bookshelf).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, value);
   }
-  static void Commit(Bookshelf form, Action change) { Assert.True((bool)Call(form, "Commit", change, -1, null)); }
-  static string Pdf(string folder, string name) {
+  internal static void Commit(Bookshelf form, Action change) { Assert.True((bool)Call(form, "Commit", change, -1, null)); }
+  internal static string Pdf(string folder, string name) {
     string file = Path.Combine(folder, name);
     PdfReaderTests.WritePdf(file, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
       "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 300] >>");
@@ -42,7 +42,7 @@ public class LibraryTests {
     thread.Start();
   }
 
-  static void Run(Func<Bookshelf, string, Task> job) {
+  internal static void Run(Func<Bookshelf, string, Task> job) {
     string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     Directory.CreateDirectory(folder);
     Exception failure = null;

@@ -5,7 +5,7 @@ Serves over HTTPS on https://localhost:8443/
   /update.xml        a signed-update document for the installer named on the command line,
                      signed with signing-key.pem (its public half is in update-channel.xml);
   /LibrarySetup.exe  that installer, read from disk on every request.
-On its first start it makes a TLS certificate for localhost (openssl) and adds it to Mono's
+On its first start it makes a TLS certificate for localhost (openssl); each start adds it to Mono's
 trusted certificates of the current user (cert-sync --user).
 
     python3 server.py path/to/LibrarySetup.exe --version 2.1.35 [--notes "What is new"]
@@ -68,7 +68,10 @@ def tls_context():
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
                         "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost",
                         "-keyout", key, "-out", certificate], check=True)
-        subprocess.run(["cert-sync", "--user", certificate], check=True)
+    # cert-sync files a certificate under its subject's hash: a new localhost certificate first takes an older one's
+    # file and is then dropped with it as stale, so a second run trusts it again.
+    for _ in range(2):
+        subprocess.run(["cert-sync", "--quiet", "--user", certificate], check=True)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(certificate, key)
     return context

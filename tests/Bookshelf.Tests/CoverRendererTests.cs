@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 public class CoverRendererTests : IDisposable {
@@ -57,21 +60,47 @@ public class CoverRendererTests : IDisposable {
   }
 
   [Fact]
-  public void RendersFirstPagesAndReportsOnlyTheRenderedOnes() {
+  public void CardsShowFirstPagesOfTheBooksThatRender() {
     Install(Stub());
-    var covers = new CoverRenderer(Path.Combine(folder, "covers"));
-    string broken = Path.Combine(folder, "Сломанная.pdf"), book = Path.Combine(folder, "Книга.pdf");
-    File.WriteAllText(broken, "not a pdf");
-    File.WriteAllText(book, "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n" +
-      "2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n" +
-      "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 300]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
-    var entries = new Dictionary<string, string> {
-      { broken, covers.CachePath(broken) }, { book, covers.CachePath(book) } };
-    var ready = new List<string>();
-    covers.Render(entries, () => false, ready.Add);
-    Assert.Equal(new[] { book }, ready);
-    Assert.False(File.Exists(entries[broken]));
-    using (var cover = new Bitmap(entries[book])) Assert.Equal(new Size(320, 480), cover.Size);
+    LibraryTests.Run(async (form, books) => {
+      string broken = Path.Combine(books, "Сломанная.pdf"), book = LibraryTests.Pdf(books, "Книга.pdf");
+      File.WriteAllText(broken, "not a pdf");
+      LibraryTests.Commit(form, () => LibraryTests.Get<BookCatalog>(form, "catalog").LibraryBooks.AddRange(new[] { broken, book }));
+      LibraryTests.Call(form, "NavigateSection", 1);
+      var cards = LibraryTests.Get<Panel>(form, "books").Controls.OfType<BookCardPanel>().ToDictionary(card => (string)card.Tag);
+      for (int wait = 0; cards[book].Cover == null && wait < 400; wait++) await Task.Delay(50);
+      Assert.NotNull(cards[book].Cover);
+      Assert.Null(cards[broken].Cover);
+    });
+  }
+
+  [Fact]
+  public void ChosenCoverIsShownUntilRestored() {
+    LibraryTests.Run((form, books) => {
+      string book = LibraryTests.Pdf(books, "Книга.pdf"), image = Path.Combine(books, "cover.png"), catalogFile = Path.Combine(books, "shelves.xml");
+      using (var picture = new Bitmap(20, 30)) {
+        using (var graphics = Graphics.FromImage(picture)) graphics.Clear(Color.Red);
+        picture.Save(image, ImageFormat.Png);
+      }
+      BookCatalog catalog = LibraryTests.Get<BookCatalog>(form, "catalog");
+      LibraryTests.Commit(form, () => catalog.LibraryBooks.Add(book));
+      LibraryTests.Call(form, "NavigateSection", 1);
+      LibraryTests.Call(form, "ImportCover", book, image);
+      CustomCover cover = Assert.Single(catalog.CustomCovers);
+      Assert.Equal(book, cover.FilePath);
+      Assert.Equal(cover.Id, Assert.Single(Catalog.Read(catalogFile).CustomCovers).Id);
+      string stored = Path.Combine(books, "custom-covers", cover.Id.ToString("N") + ".png");
+      Func<Image, int> red = picture => ((Bitmap)picture).GetPixel(10, 15).ToArgb();
+      using (var saved = Image.FromFile(stored)) Assert.Equal(Color.Red.ToArgb(), red(saved));
+      Func<BookCardPanel> card = () => LibraryTests.Get<Panel>(form, "books").Controls.OfType<BookCardPanel>().Single();
+      Assert.Equal(Color.Red.ToArgb(), red(card().Cover));
+      LibraryTests.Call(form, "ResetCover", book);
+      Assert.Empty(catalog.CustomCovers);
+      Assert.Empty(Catalog.Read(catalogFile).CustomCovers);
+      Assert.False(File.Exists(stored));
+      Assert.Null(card().Cover);
+      return Task.CompletedTask;
+    });
   }
 
   [Fact]

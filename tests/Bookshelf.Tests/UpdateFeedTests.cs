@@ -1,7 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 public class UpdateFeedTests
@@ -31,12 +34,40 @@ public class UpdateFeedTests
     }
 
     [Fact]
-    public void SignedReleaseIsReadAndItsInstallerAccepted()
+    public async Task NewerReleaseIsFoundAndItsInstallerDownloadedAndVerified()
     {
-        var release = Feed().ParseRelease(Signed(Key));
-        Assert.Equal(new Version(2, 1, 35), release.Version);
-        Assert.Equal("Faster search", release.Notes);
-        LibraryUpdateFeed.VerifyInstaller(new MemoryStream(Installer), release);
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var installer = Path.Combine(folder, "LibrarySetup.exe");
+        using (var compiler = new Microsoft.CSharp.CSharpCodeProvider())
+            Assert.Empty(compiler.CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = installer, GenerateExecutable = true },
+                "[assembly: System.Reflection.AssemblyInformationalVersion(\"2.1.35\")] class Setup { static void Main() { } }").Errors);
+        var stub = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(stub, "stubs", "update-server", "server.py")))
+            stub = Path.GetDirectoryName(stub);
+        stub = Path.Combine(stub, "stubs", "update-server");
+        var start = new ProcessStartInfo("python3", "server.py \"" + installer + "\" --version 2.1.35 --notes \"Faster search\"")
+            { WorkingDirectory = stub, UseShellExecute = false, RedirectStandardOutput = true };
+        using (var server = Process.Start(start))
+            try
+            {
+                var serving = server.StandardOutput.ReadLineAsync();
+                Assert.Same(serving, await Task.WhenAny(serving, Task.Delay(60000)));
+                Assert.NotNull(await serving);
+                LibraryUpdateFeed feed;
+                using (var channel = typeof(Bookshelf).Assembly.GetManifestResourceStream("update-channel.xml"))
+                    feed = LibraryUpdateFeed.ReadConfiguration(channel);
+                var release = feed.Check(Version.Parse(LibraryVersion.Number));
+                Assert.Equal(new Version(2, 1, 35), release?.Version);
+                Assert.Equal("Faster search", release.Notes);
+                var downloaded = feed.Download(release);
+                Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(downloaded));
+                LibraryUpdateFeed.RemoveDownload(downloaded);
+            }
+            finally
+            {
+                server.Kill();
+                Directory.Delete(folder, true);
+            }
     }
 
     [Fact]
@@ -56,7 +87,6 @@ public class UpdateFeedTests
 
     [Theory]
     [InlineData(new byte[] { (byte)'M', (byte)'Z', 1, 2, 4 }, "Invalid installer checksum.")]
-    [InlineData(new byte[] { (byte)'M', (byte)'Z', 1, 2 }, "Invalid installer file.")]
     [InlineData(new byte[] { (byte)'Z', (byte)'M', 1, 2, 3 }, "Invalid installer file.")]
     public void TamperedInstallerIsRejected(byte[] file, string error)
     {

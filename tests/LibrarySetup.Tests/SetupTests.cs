@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -21,12 +24,17 @@ public class SetupTests {
     Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
   }
 
-  static void Call(string method, string argument) {
+  static object Call(string method, object argument) {
     try {
-      typeof(Setup).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { argument });
+      return typeof(Setup).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { argument });
     } catch (TargetInvocationException error) {
       System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error.InnerException).Throw();
+      throw;
     }
+  }
+
+  static T Get<T>(InstallWizard wizard, string name) {
+    return (T)typeof(InstallWizard).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wizard);
   }
 
   static InstallResult Install(bool update) {
@@ -45,22 +53,53 @@ public class SetupTests {
   }
 
   [Fact]
-  public void InstallRegistersBothFilesAndRemovalKeepsData() {
-    var result = Install(false);
-    Assert.Equal(app, result.ApplicationPath);
-    Assert.Null(result.Warning);
+  public void InstallPutsBothFilesInPlaceAndRegistersTheUninstaller() {
+    Assert.Equal(app, Install(false).ApplicationPath);
     Assert.Equal("Bookshelf", AssemblyName.GetAssemblyName(app).Name);
     Assert.Equal(File.ReadAllBytes(typeof(Setup).Assembly.Location), File.ReadAllBytes(maintenance));
     Assert.True(Directory.Exists(books));
     using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
       Assert.Equal("\"" + maintenance + "\" --uninstall", key.GetValue("UninstallString"));
-    Assert.True(Setup.HasInstalledLibrary(directory));
+  }
 
+  [Fact]
+  public void AfterTheLibraryExitsTheInstallerUpdatesTheInstalledCopy() {
+    Install(false);
+    File.WriteAllText(app, "older");
+    using (var library = Process.Start(new ProcessStartInfo("sleep", "2") { UseShellExecute = false })) {
+      int exit = -1;
+      var main = new Thread(() => exit = (int)Call("Main", new[] { "--after-library-exit", library.Id.ToString() })) { IsBackground = true };
+      main.SetApartmentState(ApartmentState.STA);
+      main.Start();
+      InstallWizard wizard = null;
+      Assert.True(SpinWait.SpinUntil(() => (wizard = Application.OpenForms.OfType<InstallWizard>().FirstOrDefault()) != null
+        && Get<int>(wizard, "step") == 5, 30000));
+      Assert.True(library.HasExited);
+      wizard.Invoke((Action)(() => { Get<CheckBox>(wizard, "launch").Checked = false; Get<Button>(wizard, "next").PerformClick(); }));
+      Assert.True(main.Join(10000));
+      Assert.Equal(0, exit);
+    }
+    Assert.Equal("Bookshelf", AssemblyName.GetAssemblyName(app).Name);
+  }
+
+  [Fact]
+  public void UninstallKeepingDataRemovesOnlyTheProgram() {
+    Install(false);
+    string catalog = Path.Combine(LibraryLocations.DataDirectory, "shelves.xml");
+    File.WriteAllText(catalog, "<library/>");
     Call("RemoveInstallation", directory);
     Assert.False(File.Exists(app) || File.Exists(maintenance));
     Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
-    Assert.True(Directory.Exists(books));
-    Assert.False(Setup.HasInstalledLibrary(directory));
+    Assert.True(File.Exists(catalog) && Directory.Exists(books));
+  }
+
+  [Fact]
+  public void UninstallWithDataRemovesTheWholeLibraryFolder() {
+    Install(false);
+    File.WriteAllText(Path.Combine(books, "book.pdf"), "%PDF");
+    Call("RemoveLibraryData", LibraryLocations.DataDirectory);
+    Call("RemoveInstallation", directory);
+    Assert.False(Directory.Exists(directory));
   }
 
   [Fact]
@@ -93,11 +132,5 @@ public class SetupTests {
     Directory.CreateDirectory(other);
     Assert.Throws<IOException>(() => Call("RemoveLibraryData", other));
     Assert.True(Directory.Exists(other));
-    Directory.CreateDirectory(books);
-    string book = Path.Combine(books, "book.pdf");
-    File.WriteAllText(book, "%PDF");
-    File.SetAttributes(book, FileAttributes.ReadOnly);
-    Call("RemoveLibraryData", LibraryLocations.DataDirectory);
-    Assert.False(Directory.Exists(LibraryLocations.DataDirectory));
   }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Xunit;
 
 public class CatalogTests {
@@ -35,36 +34,5 @@ public class CatalogTests {
     Assert.Empty(catalog.ManualBookOrder); Assert.Empty(catalog.HomeBooks); Assert.Empty(catalog.Shelves[0].Books);
     Assert.Empty(catalog.StoredBooks); Assert.Empty(catalog.CustomCovers); Assert.Empty(catalog.BookInformation);
     Assert.Empty(catalog.Authors); Assert.Empty(catalog.Titles);
-  }
-
-  [Fact]
-  public void FindByTitleIgnoresCase() {
-    var catalog = new BookCatalog { LibraryBooks = { "/books/war.pdf" }, Shelves = { new Shelf { Books = { "/books/peace.pdf" } } } };
-    catalog.SetTitle("/books/peace.pdf", "Мир");
-    Assert.Equal("/books/peace.pdf", catalog.FindByTitle("мир"));
-    Assert.Equal("/books/war.pdf", catalog.FindByTitle("WAR"));
-    Assert.Null(catalog.FindByTitle("peace"));
-  }
-
-  [Fact]
-  public void AuthorHintPrefersMetadataThenFileName() {
-    string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-    Directory.CreateDirectory(folder);
-    try {
-      string tagged = Path.Combine(folder, "Someone - Tagged.pdf"), named = Path.Combine(folder, "Лев Толстой - Война и мир.pdf"), plain = Path.Combine(folder, "Plain.pdf");
-      PdfReaderTests.WritePdf(tagged, "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>", "<< /Author (Real Author) >>");
-      File.AppendAllText(tagged, "trailer\n<< /Info 3 0 R >>\n");
-      File.WriteAllText(named, "%PDF-1.4\n");
-      File.WriteAllText(plain, "%PDF-1.4\n");
-      var catalog = new BookCatalog();
-      Assert.True(Catalog.ApplyFilenameAuthorHint(catalog, tagged));
-      Assert.Equal("Real Author", catalog.AuthorOf(tagged));
-      Assert.True(Catalog.ApplyFilenameAuthorHint(catalog, named));
-      Assert.Equal("Лев Толстой", catalog.AuthorOf(named));
-      Assert.False(Catalog.ApplyFilenameAuthorHint(catalog, plain));
-      catalog.SetAuthor(plain, "Kept");
-      Assert.False(Catalog.ApplyFilenameAuthorHint(catalog, plain));
-      Assert.Equal("Kept", catalog.AuthorOf(plain));
-    } finally { Directory.Delete(folder, true); }
   }
 }

@@ -262,7 +262,8 @@ internal partial class Bookshelf : Form, IMessageFilter {
     // Maximizing sets MaximizedBounds to the current screen's work area, so the
     // window stays off the taskbar.
     private void ToggleMaximize() {
-        MaximizedBounds = Screen.FromControl(this).WorkingArea;
+        Screen screen = Screen.FromControl(this);
+        MaximizedBounds = new Rectangle(screen.WorkingArea.Location - (Size)screen.Bounds.Location, screen.WorkingArea.Size);
         WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
         if (books.Visible) LayoutBookCards();
     }

@@ -110,8 +110,11 @@ public class LibraryTests {
   static BookCardPanel[] Cards(Bookshelf form) { return Get<Panel>(form, "books").Controls.OfType<BookCardPanel>().ToArray(); }
   static string Status(Bookshelf form) { return Get<Label>(form, "status").Text; }
   static async Task Idle(Bookshelf form) {
-    for (int wait = 0; wait < 2 || wait < 200 && (Get<bool>(form, "storingBooks") || Application.OpenForms.Cast<Form>().Any(dialog => dialog.Modal)); wait++)
+    // Quiet twice in a row: a dialog that just closed may still have its caller's work ahead in its modal loop.
+    for (int wait = 0, quiet = 0; quiet < 2 && wait < 200; wait++) {
       await Task.Delay(50);
+      quiet = Get<bool>(form, "storingBooks") || Get<bool>(form, "deleteDialogOpen") || Application.OpenForms.Cast<Form>().Any(dialog => dialog.Modal) ? 0 : quiet + 1;
+    }
   }
   static void OpenShelf(Bookshelf form, Shelf shelf) {
     Call(form, "NavigateSection", 2);
@@ -154,6 +157,17 @@ public class LibraryTests {
       BookCatalog saved = Saved(folder);
       Assert.Equal(catalog.LibraryBooks, saved.LibraryBooks);
       Assert.Equal(files.Take(2), saved.StoredBooks.Select(book => book.Source));
+      string locked = Pdf(folder, "Locked.pdf");
+      bool told = false;
+      using (File.Open(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {
+        Answer(dialog => { told = true; dialog.DialogResult = DialogResult.OK; });
+        Call(form, "AddDroppedBooks", (IEnumerable<string>)new[] { Pdf(folder, "Free.pdf"), locked });
+        await Idle(form);
+      }
+      Assert.True(told);
+      Assert.False(Get<bool>(form, "storingBooks"));
+      Assert.Equal(2, Saved(folder).LibraryBooks.Count);
+      Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "books"), "*.pdf", SearchOption.AllDirectories).Length);
     });
   }
 
@@ -362,6 +376,7 @@ public class LibraryTests {
       BookCatalog saved = Saved(folder);
       Assert.Equal(new[] { renamed }, saved.LibraryBooks);
       Assert.Equal("Final", saved.TitleOf(renamed));
+      Assert.Empty(saved.Titles);
       Assert.Equal("Anna Writer", saved.AuthorOf(renamed));
       Assert.Equal("Poetry", saved.Details(renamed).Genre);
       string moved = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "moved")).FullName, "Final.pdf");

@@ -170,7 +170,14 @@ internal partial class Bookshelf : Form, IMessageFilter {
         await Task.Yield();
         foreach (var file in requested) {
             if (!File.Exists(file) || !StringComparer.OrdinalIgnoreCase.Equals(Path.GetExtension(file), ".pdf") && !IsLikelyPdf(file)) continue;
-            var copy = copyFiles ? CopyPdf(file) : file;
+            string copy;
+            try { copy = copyFiles ? CopyPdf(file) : file; }
+            catch (Exception error) {
+                foreach (var created in copies) RemoveFailedCopy(created.Copy);
+                SetImportProgress(false, total);
+                MessageBox.Show(this, T("Не удалось сохранить PDF.\n", "Could not store the PDF.\n") + error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             if (copyFiles) copies.Add(new StoredPdf(file, copy));
             resolved[file] = copy;
             if (Catalog.ApplyFilenameAuthorHint(catalog, copy)) detectedAuthors[Path.GetFileName(copy)] = catalog.AuthorOf(copy);

@@ -212,11 +212,11 @@ internal partial class Bookshelf : Form, IMessageFilter {
   private void ShowSortMenu(Control anchor) {
     ContextMenuStrip menu = new ContextMenuStrip();
     for(int i=0;i<sortOptions.Length;i++){ int order=i; ToolStripMenuItem item=new ToolStripMenuItem(sortOptions[i]); item.Checked=i==sortIndex; item.Click+=delegate{SetSort(order);}; menu.Items.Add(item); }
-    menu.Closed+=delegate{BeginInvoke(new MethodInvoker(()=>{anchor.BackColor=Color.White;anchor.Invalidate();}));}; menu.Show(anchor,new Point(0,anchor.Height));
+    menu.Closed+=delegate{BeginInvoke(new MethodInvoker(()=>{anchor.BackColor=Color.White;anchor.Invalidate();menu.Dispose();}));}; menu.Show(anchor,new Point(0,anchor.Height));
   }
   private void ShowShelfSortMenu() {
     ContextMenuStrip menu=new ContextMenuStrip();
     foreach(int index in new[]{0,1,4}){int value=index;ToolStripMenuItem item=new ToolStripMenuItem(sortOptions[value]);item.Checked=shelfSort==value;item.Click+=delegate{shelfSort=value;sectionSort[2]=value;RenderBooks();};menu.Items.Add(item);}
-    menu.Closed+=delegate{BeginInvoke(new MethodInvoker(()=>{filterButton.BackColor=Color.White;filterButton.Invalidate();}));};menu.Show(filterButton,new Point(0,filterButton.Height));
+    menu.Closed+=delegate{BeginInvoke(new MethodInvoker(()=>{filterButton.BackColor=Color.White;filterButton.Invalidate();menu.Dispose();}));};menu.Show(filterButton,new Point(0,filterButton.Height));
   }
 }

@@ -57,7 +57,7 @@ sealed class Viewer : UserControl
         zoom.Width=74; zoom.DropDownWidth=122; zoom.Margin=new Padding(4,2,4,0);
         zoom.Items.AddRange(new object[]{ T("Целая страница","Fit page"), T("По ширине","Fit width"),"25%","33,3%","50%","75%","100%","125%","150%","200%","250%","300%" });
         zoomTools.Controls.Add(zoom);
-        zoom.SelectionChangeCommitted += delegate { if (zoom.SelectedIndex >= 0) { if (zoom.SelectedIndex < 2) SetFit(zoom.SelectedIndex); else ApplyZoomText(); } };
+        zoom.SelectionChangeCommitted += delegate { if (zoom.SelectedIndex >= 0) { if (zoom.SelectedIndex < 2) SetFit(zoom.SelectedIndex); else { zoom.Text=zoom.GetItemText(zoom.SelectedItem); ApplyZoomText(); } } };
         zoom.KeyDown += delegate(object s,KeyEventArgs e){ if(e.KeyCode==Keys.Return && !zoom.DroppedDown){ApplyZoomText();e.SuppressKeyPress=true;} };
         zoom.Validated += delegate { if(zoom.Text!=displayedZoom)ApplyZoomText(); };
         IconButton(zoomTools, "minimize", T("Уменьшить", "Zoom out"), delegate { SetZoom(ratio*100-10); }, true);

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the maker's update server (the address in 001_Bookshelf/update-channel.xml).
+"""Stand-in for the maker's update server (the address in Bookshelf/update-channel.xml).
 
 Serves over HTTPS on https://localhost:8443/
   /update.xml        a signed-update document for the installer named on the command line,

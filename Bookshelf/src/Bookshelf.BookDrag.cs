@@ -306,9 +306,9 @@ internal partial class Bookshelf : Form, IMessageFilter
         var visible = new HashSet<string>(preview, StringComparer.OrdinalIgnoreCase);
         var currentOrder = viewSection == 2 ? shelf.Books : ManualBooks().ToList();
         var previousOrder = viewSection == 2 ? new List<string>(shelf.Books) : catalog.ManualBookOrder;
-        var branch = 0;
+        var next = 0;
         for (var index = 0; index < currentOrder.Count; index++)
-            if (visible.Contains(currentOrder[index])) currentOrder[index] = preview[branch++];
+            if (visible.Contains(currentOrder[index])) currentOrder[index] = preview[next++];
         if (viewSection != 2)
             catalog.ManualBookOrder = currentOrder;
         try { Catalog.Save(path, catalog); }

@@ -77,7 +77,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
         if (layingOutHome || homeShelves.IsDisposed || movingTile != null) return;
         layingOutHome = true;
         try {
-            Point use = homeShelves.AutoScrollPosition;
+            Point scrollPosition = homeShelves.AutoScrollPosition;
             homeShelves.AutoScroll = false;
             int columns = Math.Max(2, (homeShelves.Width - 24 - SystemInformation.VerticalScrollBarWidth) / 198);
             if (columns != homeColumns || homeSlotsNeedLayout){ homeColumns = columns; RestoreHomeSlots(); homeSlotsNeedLayout = false; }
@@ -86,7 +86,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
             homeShelves.AutoScrollMinSize = new Size(0, occupied < 0 ? 0 : (occupied / homeColumns + 1) * 198 + 16);
             homeShelves.AutoScroll = true;
             homeShelves.PerformLayout();
-            homeShelves.AutoScrollPosition = new Point(-use.X, -use.Y);
+            homeShelves.AutoScrollPosition = new Point(-scrollPosition.X, -scrollPosition.Y);
             homeSelectAll.Enabled = homeEntries.Count > 0;
         } finally { layingOutHome = false; }
     }
@@ -106,18 +106,18 @@ internal partial class Bookshelf : Form, IMessageFilter {
         int highest = homeEntries.Max(delegate(HomeEntry item) { return item.Slot; });
         int maxRows = Math.Min(8192 / homeColumns, Math.Max(highest / homeColumns + 1,
             (-homeShelves.AutoScrollPosition.Y + homeShelves.Height - 8) / 198));
-        Rectangle client_rect = homeShelves.ClientRectangle;
-        if (!client_rect.Contains(client)) {
+        Rectangle clientArea = homeShelves.ClientRectangle;
+        if (!clientArea.Contains(client)) {
             homeTarget = -1;
             foreach (HomeEntry item in homeEntries) item.Tile.DropTarget = false;
             homeShelves.Invalidate();
             return;
         }
-        if (homeShelves.VerticalScroll.Visible && (client.Y < 22 || client.Y > client_rect.Bottom - 22)) {
+        if (homeShelves.VerticalScroll.Visible && (client.Y < 22 || client.Y > clientArea.Bottom - 22)) {
             int scroll = Math.Max(0, -homeShelves.AutoScrollPosition.Y + (client.Y < 22 ? -20 : 20));
             homeShelves.AutoScrollPosition = new Point(-homeShelves.AutoScrollPosition.X, scroll);
         }
-        Point use = homeShelves.AutoScrollPosition;
+        Point scrollPosition = homeShelves.AutoScrollPosition;
         int oldColumn = entry.Slot % homeColumns, oldRow = entry.Slot / homeColumns;
         int minColumn = selectedHomeEntries.Min(delegate(HomeEntry item) { return item.Slot % homeColumns; });
         int maxColumn = selectedHomeEntries.Max(delegate(HomeEntry item) { return item.Slot % homeColumns + item.Span; });
@@ -125,8 +125,8 @@ internal partial class Bookshelf : Form, IMessageFilter {
         int maxRow = selectedHomeEntries.Max(delegate(HomeEntry item) { return item.Slot / homeColumns; });
         int grabColumn = homeGrab.X / 198;
         int targetColumn = Math.Max(oldColumn - minColumn, Math.Min(homeColumns - maxColumn + oldColumn,
-            (client.X - 12 - use.X) / 198 - grabColumn));
-        int targetRow = Math.Max(oldRow - minRow, Math.Min(maxRows, (client.Y - 8 - use.Y) / 198));
+            (client.X - 12 - scrollPosition.X) / 198 - grabColumn));
+        int targetRow = Math.Max(oldRow - minRow, Math.Min(maxRows, (client.Y - 8 - scrollPosition.Y) / 198));
         int candidateTarget = targetRow * homeColumns + targetColumn;
         homeTarget = (targetRow + maxRow - oldRow) * homeColumns + maxColumn + targetColumn - oldColumn - 1 <= 8192
             ? candidateTarget : -1;
@@ -136,9 +136,9 @@ internal partial class Bookshelf : Form, IMessageFilter {
             item.Tile.DropTarget = homeTarget >= 0 && selectedHomeEntries.Any(delegate(HomeEntry member) {
                 return HomeOverlap(item, member, member.Slot + shift);
             });
-        Point oldOrigin = HomeSlotPoint(entry.Slot, use);
+        Point oldOrigin = HomeSlotPoint(entry.Slot, scrollPosition);
         Size offset = new Size(client.X - homeGrab.X - oldOrigin.X, client.Y - homeGrab.Y - oldOrigin.Y);
-        foreach (HomeEntry selected in selectedHomeEntries) selected.Tile.Location = HomeSlotPoint(selected.Slot, use) + offset;
+        foreach (HomeEntry selected in selectedHomeEntries) selected.Tile.Location = HomeSlotPoint(selected.Slot, scrollPosition) + offset;
         homeShelves.Invalidate();
     }
     private bool HomeDropConflicts(int shift) {
@@ -269,18 +269,18 @@ internal partial class Bookshelf : Form, IMessageFilter {
     }
     private void LayoutHeading() {
         if (countBadge == null) return;
-        bool pickingBooks = addToOpenShelf != null && addToOpenShelf.Visible;
-        bool importingBooks = confirmShelfBooks != null && confirmShelfBooks.Visible;
+        bool shelfOpen = addToOpenShelf != null && addToOpenShelf.Visible;
+        bool pickingBooks = confirmShelfBooks != null && confirmShelfBooks.Visible;
         const int actionWidth = 210, spacing = 8;
         int badge = Math.Max(28, TextRenderer.MeasureText(countBadge.Text, countBadge.Font).Width + 10);
-        int actionArea = pickingBooks || importingBooks ? actionWidth + badge + spacing * 4 + (importingBooks && showRows ? 207 : 0) : 230;
+        int actionArea = shelfOpen || pickingBooks ? actionWidth + badge + spacing * 4 + (pickingBooks && showRows ? 207 : 0) : 230;
         int title = Math.Min(Math.Max(102, TextRenderer.MeasureText(heading.Text, heading.Font).Width + 6), Math.Max(60, headingHost.Width - actionArea));
         heading.Bounds = new Rectangle(0, 0, title, 46);
         countBadge.Bounds = new Rectangle(title + 6, 10, badge, 26);
         homeSelectAll.SetBounds(countBadge.Right + spacing + 4, 6, 112, 34);
         homeRemoveSelected.SetBounds(homeSelectAll.Right + spacing, 6, 158, 34);
-        if (pickingBooks) addToOpenShelf.Bounds = new Rectangle(countBadge.Right + spacing * 3, 6, actionWidth, 34);
-        if (importingBooks) confirmShelfBooks.Bounds = new Rectangle(countBadge.Right + spacing + 4, 6, actionWidth, 34);
+        if (shelfOpen) addToOpenShelf.Bounds = new Rectangle(countBadge.Right + spacing * 3, 6, actionWidth, 34);
+        if (pickingBooks) confirmShelfBooks.Bounds = new Rectangle(countBadge.Right + spacing + 4, 6, actionWidth, 34);
         shelfDetail.Bounds = new Rectangle(431, 45, Math.Max(0, headingHost.Width - 431), 30);
         Region oldRegion = countBadge.Region;
         using (GraphicsPath badgePath = ReferenceDrawing.Round(countBadge.ClientRectangle, 15)) countBadge.Region = new Region(badgePath);

@@ -103,12 +103,12 @@ internal partial class Bookshelf : Form, IMessageFilter {
     root.Controls.Add(title,0,0);
     libraryContent = new Panel{ Dock=DockStyle.Fill, Margin=Padding.Empty, BackColor=Paper };
     root.Controls.Add(libraryContent,0,1);
-    TableLayoutPanel reader = libraryPage = new TableLayoutPanel { Dock=DockStyle.Fill, Margin=Padding.Empty, Padding=Padding.Empty, ColumnCount=2, RowCount=1, BackColor=Paper };
-    reader.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 198f));
-    reader.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-    libraryContent.Controls.Add(reader);
+    libraryPage = new TableLayoutPanel { Dock=DockStyle.Fill, Margin=Padding.Empty, Padding=Padding.Empty, ColumnCount=2, RowCount=1, BackColor=Paper };
+    libraryPage.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 198f));
+    libraryPage.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+    libraryContent.Controls.Add(libraryPage);
     sidebar = new Panel { Dock=DockStyle.Fill, Margin=Padding.Empty, BackColor=SidebarColor };
-    reader.Controls.Add(sidebar,0,0);
+    libraryPage.Controls.Add(sidebar,0,0);
     navPanel = new TableLayoutPanel { Dock=DockStyle.Top, Height=190, ColumnCount=1, RowCount=5, Margin=Padding.Empty, Padding=Padding.Empty, BackColor=SidebarColor };
     navPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f));
     for(int r=0;r<5;r++) navPanel.RowStyles.Add(new RowStyle(SizeType.Percent,20f));
@@ -122,7 +122,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
     mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,0));
     mainLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,46));
     Panel mainArea = new Panel { Dock=DockStyle.Fill, Margin=Padding.Empty, BackColor=Paper };
-    reader.Controls.Add(mainArea,1,0);
+    libraryPage.Controls.Add(mainArea,1,0);
     mainArea.Controls.Add(mainLayout);
     settingsPage = new Panel { Dock=DockStyle.Fill, Visible=false, BackColor=Paper };
     mainArea.Controls.Add(settingsPage);
@@ -197,7 +197,7 @@ internal partial class Bookshelf : Form, IMessageFilter {
     mainLayout.Controls.Add(importPanel,0,4);
     mainLayout.Controls.Add(footerHost,0,5);
     mainLayout.Resize += delegate { LayoutReferenceChrome(); };
-    reader.SizeChanged += delegate { LayoutSidebar(); };
+    libraryPage.SizeChanged += delegate { LayoutSidebar(); };
     headingHost.Resize += delegate { LayoutHeading(); };
   }
   private Label FooterLabel() { return new Label { BackColor=footerHost.BackColor, Font=UiFont(9f), TextAlign=ContentAlignment.MiddleLeft, ForeColor=Ink, AutoEllipsis=true }; }

@@ -135,9 +135,9 @@ internal partial class Bookshelf : Form, IMessageFilter
                 BookDragPreview drag = dragPreview;
                 BeginInvoke(new Action(delegate {
                     if (!ReferenceEquals(dragPreview, drag) || books.Capture) return;
-                    bool cancelDrop = (MouseButtons & MouseButtons.Left) == MouseButtons.None;
-                    if (cancelDrop) UpdateBookDrag(Cursor.Position);
-                    EndBookDrag(cancelDrop);
+                    bool released = (MouseButtons & MouseButtons.Left) == MouseButtons.None;
+                    if (released) UpdateBookDrag(Cursor.Position);
+                    EndBookDrag(released);
                 }));
             }
             FinishBookSelection();

@@ -172,8 +172,8 @@ sealed class Viewer : UserControl
     void ZoomWithWheel(int delta,Point anchor) {
         if(reader==null||delta==0)return;
         scroll.StopWheel();
-        double base1=zoomAnimation.Enabled?zoomTarget:ratio;
-        zoomTarget=Math.Max(.1,Math.Min(3,base1*Math.Pow(1.12,delta/120.0)));
+        double baseline=zoomAnimation.Enabled?zoomTarget:ratio;
+        zoomTarget=Math.Max(.1,Math.Min(3,baseline*Math.Pow(1.12,delta/120.0)));
         if(Math.Abs(zoomTarget-ratio)<.0001)return;
         CaptureZoomAnchor(anchor); fitMode=-1; zoomStart=ratio; UpdateZoomText(zoomTarget);
         zoomClock.Restart(); zoomAnimation.Start();

@@ -41,12 +41,12 @@ static class Setup
             if (!int.TryParse(args[1], out parent) || parent <= 0) return 1;
             try
             {
-                using (var before = System.Diagnostics.Process.GetProcessById(parent))
-                    if (!System.Threading.SpinWait.SpinUntil(() => before.HasExited, 15000))
+                using (var library = System.Diagnostics.Process.GetProcessById(parent))
+                    if (!System.Threading.SpinWait.SpinUntil(() => library.HasExited, 15000))
                         return ReportError(new IOException("Закройте «Библиотеку» и повторите обновление."));
             }
             catch (ArgumentException) { }
-            catch (Exception before) { return ReportError(before); }
+            catch (Exception error) { return ReportError(error); }
         }
         var removeData = args.Length == 1 && args[0] == "--remove-with-data";
         var removeInstalled = removeData || args.Length == 1 && args[0] == "--remove-installed";
@@ -318,11 +318,11 @@ static class Setup
             {
                 byte[] buffer = new byte[131072];
                 long length = input.Length, copied = 0L;
-                int value, reported = first;
-                while ((value = input.Read(buffer, 0, buffer.Length)) > 0)
+                int read, reported = first;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    output.Write(buffer, 0, value);
-                    copied += value;
+                    output.Write(buffer, 0, read);
+                    copied += read;
                     int percent = first + (int)((last - first) * copied / Math.Max(1L, length));
                     if (percent != reported)
                     {

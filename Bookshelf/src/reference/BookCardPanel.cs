@@ -49,14 +49,14 @@ internal class BookCardPanel : Panel {
 
     internal void LayoutCard(float scale) {
         if (rows) {
-            int lendWidth = Width * 37 / 100, markWidth = Width * 56 / 100, dateWidth = Width * 81 / 100;
+            int authorLeft = Width * 37 / 100, genreLeft = Width * 56 / 100, dateLeft = Width * 81 / 100;
             checkArea = new Rectangle(11, 14, 17, 17);
             coverArea = new Rectangle(37, 3, 39, 40);
-            titleArea = new Rectangle(84, 2, Math.Max(1, lendWidth - 90), Height - 4);
-            authorArea = new Rectangle(lendWidth, 2, markWidth - lendWidth - 8, Height - 4);
-            genreArea = new Rectangle(markWidth, 2, dateWidth - markWidth - 8, Height - 4);
+            titleArea = new Rectangle(84, 2, Math.Max(1, authorLeft - 90), Height - 4);
+            authorArea = new Rectangle(authorLeft, 2, genreLeft - authorLeft - 8, Height - 4);
+            genreArea = new Rectangle(genreLeft, 2, dateLeft - genreLeft - 8, Height - 4);
             menuArea = new Rectangle(Width - 32, 7, 27, Height - 14);
-            dateArea = new Rectangle(dateWidth, 2, Math.Max(1, menuArea.Left - dateWidth - 4), Height - 4);
+            dateArea = new Rectangle(dateLeft, 2, Math.Max(1, menuArea.Left - dateLeft - 4), Height - 4);
         } else {
             int bookWidth = Math.Min(Width - 24, (int)(122 * scale));
             int plaqueWidth = Math.Min(Width - 12, bookWidth + 12);

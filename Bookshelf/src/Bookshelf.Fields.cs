@@ -142,7 +142,7 @@ partial class Bookshelf : System.Windows.Forms.Form, System.Windows.Forms.IMessa
 	}
 
 	void InitializeOnlineUpdates () {
-		if ((int)System.Net.ServicePointManager.SecurityProtocol != 0) System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+		if (System.Net.ServicePointManager.SecurityProtocol != 0) System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 		updateTimer.Interval = 12000;
 		updateTimer.Tick += (sender, args) => {
 			if (!updateCheckedAtStartup) { updateCheckedAtStartup = true; updateTimer.Interval = 3600000; }

@@ -246,7 +246,7 @@ internal partial class Bookshelf : Form, IMessageFilter
             bool busy = available.Length == 0 || storingBooks; bool empty = matches.Length == 0 && !busy;
             feedback.Visible = busy || empty; feedback.Text = available.Length == 0 ? (pickShelves ? T("На главной уже есть все полки.", "All shelves are already on Home.") : T("На главной уже есть все книги.", "All books are already on Home.")) : T("Нет совпадений.", "No matches."); feedback.AccessibleName = feedback.Text;
             picker.Visible = !busy && !empty; picker.Enabled = !storingBooks;
-            query.Enabled = !available.Length.Equals(0) && !storingBooks;
+            query.Enabled = available.Length != 0 && !storingBooks;
             add.Enabled = picker.SelectedItems.Count > 0 && !storingBooks;
         };
         query.TextChanged += (sender, e) => refresh(); picker.SelectedIndexChanged += (sender, e) => add.Enabled = picker.SelectedItems.Count > 0;

@@ -217,8 +217,7 @@ partial class Bookshelf : Form, IMessageFilter {
         var pointer = Cursor.Position;
         using (var dialog = new Form { Text = T("Настройки полки", "Shelf settings"), Font = Font, BackColor = Paper, ForeColor = Ink, ClientSize = new Size(500, 438),
             AutoScaleMode = AutoScaleMode.None, StartPosition = FormStartPosition.Manual, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false }) {
-            Action confirm = null;
-            PopulateShelfEditor(dialog, shelf, confirm ?? (confirm = () => dialog.DialogResult = DialogResult.OK));
+            PopulateShelfEditor(dialog, shelf, () => dialog.DialogResult = DialogResult.OK);
             Rectangle workArea = Screen.FromPoint(pointer).WorkingArea;
             dialog.Location = ShelfDialogLocation(pointer, dialog.Size, workArea);
             dialog.Load += (sender, args) => dialog.Location = ShelfDialogLocation(pointer, dialog.Size, workArea);

@@ -184,9 +184,9 @@ internal partial class Bookshelf : Form, IMessageFilter {
     footerHost.Controls.AddRange(new Control[]{bookCountStatus,shelfCountStatus,favoriteStatus});
     status.BackColor=footerHost.BackColor;status.Font=UiFont(9f);status.TextAlign=ContentAlignment.MiddleLeft;status.AutoEllipsis=true;
     footerHost.Controls.Add(status);
-    footerHost.AccessibleDescription=T("Версия ","Version ")+"2.1.34";
+    footerHost.AccessibleDescription=T("Версия ","Version ")+LibraryVersion.Number;
     footerHost.Paint+=delegate(object sender, PaintEventArgs e){Rectangle version=new Rectangle(footerHost.Width-145,footerHost.Height-17,133,17);
-      using(Font font=UiFont(7.5f)) TextRenderer.DrawText(e.Graphics,"v2.1.34",font,version,Color.FromArgb(122,104,91),TextFormatFlags.Right|TextFormatFlags.VerticalCenter);};
+      using(Font font=UiFont(7.5f)) TextRenderer.DrawText(e.Graphics,"v"+LibraryVersion.Number,font,version,Color.FromArgb(122,104,91),TextFormatFlags.Right|TextFormatFlags.VerticalCenter);};
     footerHost.Resize+=delegate{LayoutFooter();};
     importPanel=new Panel{Dock=DockStyle.Fill,Visible=false,Margin=Padding.Empty,BackColor=Color.FromArgb(246,235,226)};
     importCount=new Label{ForeColor=Ink,TextAlign=ContentAlignment.MiddleLeft,Font=UiFont(9f,FontStyle.Bold)};

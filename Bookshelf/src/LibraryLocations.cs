@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Threading;
 
-#region Version and infrastructure
 internal static class LibraryLocations
 {
     internal static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
@@ -89,4 +88,3 @@ internal static class LibraryVersion
 {
     public const string Number = "2.1.34";
 }
-#endregion

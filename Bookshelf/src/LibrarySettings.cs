@@ -75,8 +75,6 @@ public sealed class LibraryPrintSettings
     }
 }
 
-#region Advanced library settings
-
 internal sealed class LibraryRelease
 {
     internal Version Version;
@@ -85,9 +83,7 @@ internal sealed class LibraryRelease
     internal string Hash;
     internal string Notes;
 }
-#endregion
 
-#region Trusted update feed
 internal sealed class LibraryUpdateFeed
 {
     private const int MaxDocument = 64 * 1024;
@@ -280,4 +276,3 @@ internal sealed class LibraryUpdateFeed
         catch (UnauthorizedAccessException) { }
     }
 }
-#endregion

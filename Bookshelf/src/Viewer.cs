@@ -133,7 +133,7 @@ sealed class Viewer : UserControl
         zoomAnimation.Stop(); mode=value; UpdateLayoutButtons(); LayoutPages();
     }
 
-    void UpdateLayoutButtons() { for(int i=0;i<modes.Length;i++){bool selected=mode==i;SetIconSelected(modes[i],selected);} }
+    void UpdateLayoutButtons() { for(int i=0;i<modes.Length;i++)SetIconSelected(modes[i],mode==i); }
     void SetIconSelected(Button button,bool selected){
         button.BackColor=selected?palette.Accent:palette.Input;
         button.ForeColor=selected?Color.White:palette.Text;
@@ -381,8 +381,7 @@ sealed class Viewer : UserControl
         rendering=true;UpdatePrintButton();
         try
         {
-            Func<PdfPageImage> render=()=>reader.Page(index,quality);
-            pendingRender=Task.Run(render);
+            pendingRender=Task.Run(()=>reader.Page(index,quality));
             PdfPageImage image=await pendingRender;
             if(closing){image.Dispose();return;}
             AddToCache(index,new CachedPage(image,quality));

@@ -351,7 +351,7 @@ static class Setup
         {
             { "DisplayName", AppName },
             { "Publisher", "TordaNex" },
-            { "DisplayVersion", "2.1.34" },
+            { "DisplayVersion", LibraryVersion.Number },
             { "InstallLocation", directory },
             { "DisplayIcon", app },
             { "UninstallString", "\"" + maintenance + "\" --uninstall" },
